@@ -17,7 +17,7 @@ internal static class Msiexec {
     } else {
       foreach (string root in new string[] { @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall", @"SOFTWARE\WOW6432Node\Microsoft\Windows\CurrentVersion\Uninstall" }) {
         using (RegistryKey key = Registry.LocalMachine.OpenSubKey(root, true)) {
-          if (key == null || Array.IndexOf(key.GetSubKeyNames(), code.ToLowerInvariant()) < 0) continue;
+          if (key == null || !Array.Exists(key.GetSubKeyNames(), delegate(string name) { return string.Equals(name, code, StringComparison.OrdinalIgnoreCase); })) continue;
           key.DeleteSubKeyTree(code);
           result = 0;
           break;
