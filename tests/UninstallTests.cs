@@ -77,11 +77,13 @@ public class UninstallTests {
           } else if (form.GetType() != FormType) {
             seen.Asked = true;
             form.Close();
-          } else if (seen.Log == null && Member<Button>(form, "uninstallButton").Enabled) {
+          } else {
+            Button button = Member<Button>(form, "uninstallButton");
+            if (seen.Log != null || !button.Enabled) continue;
             seen.Log = Member<TextBox>(form, "logBox").Text;
             seen.Status = Member<Label>(form, "statusLabel").Text;
-            seen.Button = Member<Button>(form, "uninstallButton").Text;
-            Member<Button>(form, "uninstallButton").PerformClick();
+            seen.Button = button.Text;
+            button.PerformClick();
           }
         }
       };
@@ -108,7 +110,6 @@ public class UninstallTests {
     MakeKey(UninstallRoot + code, "DisplayName", Const("TargetName"));
     MakeKey(TaskRoot + Const("TaskName"), null, null);
     MakeKey(ServiceKey, null, null);
-    Directory.CreateDirectory("drivers");
     File.WriteAllText(DriverFile, "");
 
     Outcome seen = Run();
