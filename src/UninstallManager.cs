@@ -20,6 +20,7 @@ internal sealed class MainForm : Form {
 
   private readonly TextBox logBox;
   private bool busy;
+  private bool finished;
 
   private MainForm() {
     Text = "天翼云电脑修复电脑蓝屏重启神器1.0.1";
@@ -98,7 +99,7 @@ internal sealed class MainForm : Form {
       busy = false;
       uninstallButton.Text = "关闭";
       uninstallButton.Enabled = true;
-      statusLabel.Text = "卸载完成。";
+      statusLabel.Text = finished ? "卸载完成。" : "卸载未完成。";
     };
     worker.RunWorkerAsync();
   }
@@ -140,8 +141,8 @@ internal sealed class MainForm : Form {
     // The task is queried first so a missing task is not reported as deleted.
     if (Run("schtasks.exe", "/Query /TN " + TaskName) == 0) {
       Log("正在删除开机检查任务...");
-      Run("schtasks.exe", "/Delete /TN " + TaskName + " /F");
-      Log("开机检查任务已删除。");
+      int taskCode = Run("schtasks.exe", "/Delete /TN " + TaskName + " /F");
+      Log(taskCode == 0 ? "开机检查任务已删除。" : "删除开机检查任务失败，退出码：" + taskCode);
     }
 
     if (ServiceExists()) {
@@ -158,6 +159,7 @@ internal sealed class MainForm : Form {
     }
 
     Log("卸载完成。");
+    finished = true;
     Ask("卸载完成。", MessageBoxButtons.OK);
   }
 
@@ -183,7 +185,10 @@ internal sealed class MainForm : Form {
   }
 
   private static string DriverPath() {
-    return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), @"drivers\UsbDk.sys");
+    // A 32-bit process on 64-bit Windows is redirected from System32 to SysWOW64; the Sysnative
+    // alias reaches the real System32, where the driver is.
+    string system = Environment.Is64BitOperatingSystem && !Environment.Is64BitProcess ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "Sysnative") : Environment.GetFolderPath(Environment.SpecialFolder.System);
+    return Path.Combine(system, @"drivers\UsbDk.sys");
   }
 
   private static string FindProductCode() {

@@ -91,7 +91,8 @@ public class UninstallTests {
       FormType.GetMethod("Main", Private).Invoke(null, null);
     }
     Assert.False(seen.TimedOut, "the run did not end, or the button did not close the window");
-    Assert.Equal("卸载完成。", seen.Status);
+    // The status says done only when the run reached its end and asked.
+    Assert.Equal(seen.Asked ? "卸载完成。" : "卸载未完成。", seen.Status);
     return seen;
   }
 
