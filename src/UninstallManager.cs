@@ -199,8 +199,8 @@ internal sealed class MainForm : Form {
     foreach (string root in roots) {
       // The 64-bit view is opened explicitly so a 32-bit process is not redirected; the
       // WOW6432Node root is therefore listed separately.
-      using (RegistryKey basekey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))
-      using (RegistryKey key = basekey.OpenSubKey(root)) {
+      using (RegistryKey baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))
+      using (RegistryKey key = baseKey.OpenSubKey(root)) {
         if (key == null) continue;
         foreach (string name in key.GetSubKeyNames()) {
           using (RegistryKey item = key.OpenSubKey(name)) {
