@@ -50,17 +50,17 @@ internal sealed class MainForm : Form {
     logBox.ScrollBars = ScrollBars.Vertical;
     logBox.Bounds = new Rectangle(16, 114, 608, 240);
     logBox.Font = new Font("Consolas", 9f);
-    uninstallButton = new Button();
-    uninstallButton.Text = "正在卸载...";
-    uninstallButton.Enabled = false;
-    uninstallButton.Bounds = new Rectangle(484, 368, 140, 34);
-    uninstallButton.Click += delegate { Close(); };
+    closeButton = new Button();
+    closeButton.Text = "正在卸载...";
+    closeButton.Enabled = false;
+    closeButton.Bounds = new Rectangle(484, 368, 140, 34);
+    closeButton.Click += delegate { Close(); };
 
     Controls.Add(title);
     Controls.Add(hint);
     Controls.Add(statusLabel);
     Controls.Add(logBox);
-    Controls.Add(uninstallButton);
+    Controls.Add(closeButton);
 
     // Work starts on Shown rather than in the constructor, so the window and log are visible
     // before the uninstall begins.
@@ -70,7 +70,7 @@ internal sealed class MainForm : Form {
     };
   }
 
-  private readonly Button uninstallButton;
+  private readonly Button closeButton;
   private readonly Label statusLabel;
 
   private void RefreshStatus() {
@@ -97,8 +97,8 @@ internal sealed class MainForm : Form {
     };
     worker.RunWorkerCompleted += delegate {
       busy = false;
-      uninstallButton.Text = "关闭";
-      uninstallButton.Enabled = true;
+      closeButton.Text = "关闭";
+      closeButton.Enabled = true;
       statusLabel.Text = finished ? "卸载完成。" : "卸载未完成。";
     };
     worker.RunWorkerAsync();

@@ -78,7 +78,7 @@ public class UninstallTests {
             seen.Asked = true;
             form.Close();
           } else {
-            Button button = Member<Button>(form, "uninstallButton");
+            Button button = Member<Button>(form, "closeButton");
             if (seen.Log != null || !button.Enabled) continue;
             seen.Log = Member<TextBox>(form, "logBox").Text;
             seen.Status = Member<Label>(form, "statusLabel").Text;
